@@ -7,23 +7,23 @@ namespace FirmwareUploader;
 
 public static class PortScanner
 {
-	[SuppressMessage("Performance", "SYSLIB1054:Use DllImport instead", Justification = "SetupAPI is not supported")]
+	[SuppressMessage("Performance", "SYSLIB1054:Use LibraryImportAttribute instead of DllImportAttribute", Justification = "SetupAPI is not supported")]
 	[DllImport("setupapi.dll", SetLastError = true)]
 	private static extern nint SetupDiGetClassDevs(ref Guid classGuid, nint enumerator, nint hwndParent, uint flags);
 
-	[SuppressMessage("Performance", "SYSLIB1054:Use DllImport instead", Justification = "SetupAPI is not supported")]
+	[SuppressMessage("Performance", "SYSLIB1054:Use LibraryImportAttribute instead of DllImportAttribute", Justification = "SetupAPI is not supported")]
 	[DllImport("setupapi.dll", SetLastError = true)]
 	private static extern bool SetupDiEnumDeviceInfo(nint devInfo, uint index, ref SP_DEVINFO_DATA data);
 
-	[SuppressMessage("Performance", "SYSLIB1054:Use DllImport instead", Justification = "SetupAPI is not supported")]
+	[SuppressMessage("Performance", "SYSLIB1054:Use LibraryImportAttribute instead of DllImportAttribute", Justification = "SetupAPI is not supported")]
 	[DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)]
 	private static extern bool SetupDiGetDeviceRegistryProperty(nint devInfo, ref SP_DEVINFO_DATA data, uint property, out uint regType, byte[]? buffer, uint size, out uint required);
 
-	[SuppressMessage("Performance", "SYSLIB1054:Use DllImport instead", Justification = "SetupAPI is not supported")]
+	[SuppressMessage("Performance", "SYSLIB1054:Use LibraryImportAttribute instead of DllImportAttribute", Justification = "SetupAPI is not supported")]
 	[DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)]
 	private static extern bool SetupDiGetDeviceProperty(nint devInfo, ref SP_DEVINFO_DATA data, ref DEVPROPKEY key, out uint propType, byte[]? buffer, uint size, out uint required, uint flags);
 
-	[SuppressMessage("Performance", "SYSLIB1054:Use DllImport instead", Justification = "SetupAPI is not supported")]
+	[SuppressMessage("Performance", "SYSLIB1054:Use LibraryImportAttribute instead of DllImportAttribute", Justification = "SetupAPI is not supported")]
 	[DllImport("setupapi.dll", SetLastError = true)]
 	private static extern bool SetupDiDestroyDeviceInfoList(nint devInfo);
 
