@@ -73,7 +73,7 @@ public static class PortScanner
 
 					string name = m.Groups[1].Value;
 					string desc = friendly.Replace(m.Value, "").Trim(); // strip " (COM3)"
-					string? busDesc = ReadBusReportedName(set, ref data);
+					string? busDesc = ReadBusReportedDescription(set, ref data);
 
 					list.Add(new PortInfo(name, desc, string.IsNullOrWhiteSpace(busDesc) ? null : busDesc.Trim()));
 				}
@@ -119,7 +119,7 @@ public static class PortScanner
 		return System.Text.Encoding.Unicode.GetString(buf).TrimEnd('\0');
 	}
 
-	private static string? ReadBusReportedName(nint devInfo, ref SP_DEVINFO_DATA data)
+	private static string? ReadBusReportedDescription(nint devInfo, ref SP_DEVINFO_DATA data)
 	{
 		var key = BusReportedDeviceDesc;
 		SetupDiGetDeviceProperty(devInfo, ref data, ref key, out _, null, 0, out uint required, 0);
